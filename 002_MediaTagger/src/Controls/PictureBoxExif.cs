@@ -25,6 +25,16 @@ namespace MediaTagger.Controls
     /// </summary>
     public string LoadedFileName { get; private set; }
 
+    /// <summary>
+    /// The picture box that shows the image and takes the focus editing input: this control.
+    /// </summary>
+    public PictureBox PicBox => this;
+
+    /// <summary>
+    /// The image shown, without the EXIF correction that loading applies.
+    /// </summary>
+    public Image PictureImage { get => Image; set => Image = value; }
+
     #region Focus region editing
 
     /// <summary>

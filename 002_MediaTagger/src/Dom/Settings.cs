@@ -45,6 +45,10 @@ namespace MediaTagger.Dom
         public SlideTransition SlideShowTransition { get; set; } = SlideTransition.Random;
         public bool DarkMode { get; set; } = true;
         public bool ConfirmDelete { get; set; } = true;
+        /// <summary>
+        /// Address of the update manifest; no update check is made while it is empty.
+        /// </summary>
+        public string? UpdateManifestUrl { get; set; }
 
         /// <summary>Folders whose tagdef.json has been written this session, so a tag def that is
         /// removed or no longer applies to a folder can have its stored tag def file deleted.</summary>

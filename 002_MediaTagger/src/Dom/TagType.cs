@@ -1,5 +1,5 @@
 /*
- * Kinds of tag value: stars, text, number or true/false.
+ * Kinds of tag value: stars, text, number, true/false, or text picked from the values already used.
  */
 namespace MediaTagger.Dom;
 
@@ -8,5 +8,6 @@ public enum TagType
 	Stars,
 	Text,
 	Numeric,
-	Bool
+	Bool,
+	Combo
 }
