@@ -4,6 +4,7 @@
  * provider's colours, so the chosen skin reaches the tab strip.
  */
 using System.Drawing;
+using Drawing2D = System.Drawing.Drawing2D;
 
 namespace System.Windows.Forms;
 
@@ -35,7 +36,10 @@ public class CustomTabControl : TabControl
     {
         var selected = e.Index == SelectedIndex;
         var provider = DisplayStyleProvider;
-        using (var back = new SolidBrush(selected ? provider.SelectedPageLightColor : provider.PageLightColor))
+        // Each header is a vertical gradient from the provider's light colour to its dark one.
+        using (var back = new Drawing2D.LinearGradientBrush(e.Bounds,
+                   selected ? provider.SelectedPageLightColor : provider.PageLightColor,
+                   selected ? provider.SelectedPageDarkColor : provider.PageDarkColor, 90f))
             e.Graphics.FillRectangle(back, e.Bounds);
         TextRenderer.DrawText(e.Graphics, TabPages[e.Index].Text, Font, e.Bounds,
             selected ? provider.TextColorSelected : provider.TextColor,

@@ -436,7 +436,7 @@ namespace MediaTagger.Logic
 				});
 				pci.UnpauseVideo();
 			}
-			VideoHanding.StartVisibleVideosIfNeeded(pauseStartedVideos: true);
+			VideoHanding.StartVisibleVideosIfNeeded(startMpCurrentIfNeeded: true);
 		}
 
 		/// <summary>

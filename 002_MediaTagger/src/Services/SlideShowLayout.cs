@@ -161,7 +161,7 @@ namespace MediaTagger.Services
                 int bit = mask & -mask;
                 if (mask == bit)
                 {
-                    int index = BitOperations.TrailingZeroCount(mask);
+                    int index = Convert.ToString(mask, 2).Length - 1;
                     list.Add(Leaf(index, ratios[index]));
                     continue;
                 }

@@ -261,7 +261,11 @@ internal static class UpdateCoordinator
 			AssignHandle(_form.Handle);
 
 			// Passing false returns the window's own system menu, which can then be changed.
-			IntPtr menu = GetSystemMenu(_form.Handle, false);
+			IntPtr menu;
+			// Mono's user32 lacks the menu calls (EntryPointNotFound or DllNotFound, both
+			// TypeLoadException): no menu item then, but the timed check and result report still run.
+			try { menu = GetSystemMenu(_form.Handle, false); }
+			catch (TypeLoadException) { return; }
 			if (menu == IntPtr.Zero)
 				return;
 
