@@ -454,8 +454,12 @@ namespace MediaTagger.Controls
         2 => RotateFlipType.Rotate180FlipNone,
         _ => RotateFlipType.Rotate270FlipNone
       };
-      // Rotates the image object in memory and repaints; the file is not written.
-      img.RotateFlip(flip);
+      // Rotates in memory and repaints; the file is not written. A copy is turned, because
+      // Mono's libgdiplus corrupts its heap when an image that has been painted is turned in place.
+      var rotated = new Bitmap(img);
+      rotated.RotateFlip(flip);
+      PictureImage = rotated;
+      img.Dispose();
       PicBox.Invalidate();
     }
 
