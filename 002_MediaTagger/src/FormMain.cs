@@ -43,6 +43,7 @@ public partial class FormMain : Form, IFileContextMenuHost
     private Dictionary<string, List<string>>? _filter;
     private DirectoryInfo? _directory;
     private FileInfo? _singleFile;
+    private FileInfo? _singleFileBeforeShow;
     private bool _previewing;
 
     public FormMain()
@@ -134,6 +135,9 @@ public partial class FormMain : Form, IFileContextMenuHost
         base.OnLoad(e);
         // The grid sizes its columns from its own size, so the docked layout must be done first.
         splitMain.Panel2.PerformLayout();
+        // Mono's ListView reports no SelectedItems, which the slideshow steps from, until its
+        // handle exists, and a hidden one never gets one by itself.
+        _ = listViewFiles.Handle;
         panelMulti.Init(false);
         if (LibVlc != null)
             panelMulti.EnableVideo(false);
@@ -142,6 +146,9 @@ public partial class FormMain : Form, IFileContextMenuHost
 
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
+        // Emptying the grid first stops its players, which ending the show would start again;
+        // LibVLC's threads of a playing player keep mono running after the window is gone.
+        panelMulti.ClearItems();
         StopSlideShow();
         _rotation.Commit();
         if (_directory != null)
@@ -263,9 +270,15 @@ public partial class FormMain : Form, IFileContextMenuHost
         _taggingPanel.Refresh();
     }
 
-    /// <summary>Moves the single view to the next or previous file; called when a video ends.</summary>
+    /// <summary>Moves the single view, or a running slideshow, to the next or previous file; called when a video ends.</summary>
     public void ChangeListViewFocusedItem(bool forward)
     {
+        if (_slideShow.IsActive)
+        {
+            _slideShow.Stop();
+            ShowSlide(NextIndex(forward));
+            return;
+        }
         if (IsMultiView)
             return;
         var index = IndexOf(_singleFile) + (forward ? 1 : -1);
@@ -350,6 +363,7 @@ public partial class FormMain : Form, IFileContextMenuHost
         if (listViewFiles.Items.Count == 0)
             return;
         var start = Math.Max(0, IndexOf(_singleFile ?? panelMulti.FocusedFileInfo));
+        _singleFileBeforeShow = IsMultiView ? null : _singleFile;
         _slideShow.IsActive = true;
         _slideShow.ShuffleEnabled = _settings.ShuffleShow;
         _slideShow.ImagesPerStep = _settings.SlideShowImageCount;
@@ -448,10 +462,12 @@ public partial class FormMain : Form, IFileContextMenuHost
         _slideShow.Stop();
         _slideShow.IsActive = false;
         ClearShowPlayers();
-        if (IsMultiView)
-            panelMulti.UnPauseVideos();
+        // Gives back the view the show was started from, with its header.
+        var index = IndexOf(_singleFileBeforeShow);
+        if (index >= 0)
+            OpenSingle(index);
         else
-            _playback.StopVideo();
+            ShowMulti();
     }
 
     private void ClearShowPlayers()

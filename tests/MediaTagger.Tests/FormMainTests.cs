@@ -226,7 +226,7 @@ public class FormMainTests
     }
 
     [Test]
-    public void SlideShowShowsTheChosenNumberOfPicturesAndStops()
+    public void SlideShowStepsThroughTheChosenNumberOfPicturesAndStops()
     {
         WriteSettings(s => { s.SlideShowImageCount = 2; s.ShuffleShow = false; s.SlideShowTransition = SlideTransition.None; });
         var form = Start();
@@ -235,9 +235,13 @@ public class FormMainTests
         Assert.That(form.IsSlideShowActive, Is.True);
         Assert.That(form.panelShow.Visible, Is.True);
         Assert.That(form.panelShow.Controls.OfType<FocusShowPlayer>().Count(), Is.EqualTo(2));
+        Private<SlideShowService>(form, "_slideShow").IntervalSeconds = 0.05;
+        Pump(300);
+        Assert.That(form.labelHeader.Text, Is.EqualTo("c.jpg"), "the show did not move on to the next group");
         form.ToggleSlideShow();
         Assert.That(form.IsSlideShowActive, Is.False);
         Assert.That(form.panelShow.Visible, Is.False);
+        Assert.That(form.labelHeader.Text, Is.EqualTo("pics (4)"));
     }
 
     [Test]
