@@ -34,14 +34,16 @@ public class SelfUpdateTests : IDisposable
         Write(Path.Combine(Target, "files.txt"), "app.sh\nold.dll\n");
     }
 
-    private int RunUpdater()
+    /// <summary>Runs it with the temp folder, its working folder, set to the test's root, where bare file names land.</summary>
+    private int RunUpdater(string? result = null, string? log = null)
     {
         var updater = Path.Combine(AppContext.BaseDirectory, "Updater.dll");
         var start = new ProcessStartInfo("dotnet")
         {
             ArgumentList = { updater, "--target", Target, "--source", Package, "--exe", "app.sh",
-                             "--version", "2.0.0", "--result", ResultFile,
-                             "--log", Path.Combine(_root, "update.log") },
+                             "--version", "2.0.0", "--result", result ?? ResultFile,
+                             "--log", log ?? Path.Combine(_root, "update.log") },
+            Environment = { ["TMPDIR"] = _root + "/" },
         };
         using var process = Process.Start(start)!;
         process.WaitForExit();
@@ -71,6 +73,18 @@ public class SelfUpdateTests : IDisposable
     }
 
     [Fact]
+    public void BareLogAndResultFileNamesDoNotStopTheUpdate()
+    {
+        MakeInstall();
+        Write(Path.Combine(Package, "app.sh"), "#!/bin/sh\n", true);
+
+        Assert.Equal(0, RunUpdater("result.json", "update.log"));
+
+        Assert.True(Result().GetProperty("Success").GetBoolean());
+        Assert.Contains("Update successful", File.ReadAllText(Path.Combine(_root, "update.log")));
+    }
+
+    [Fact]
     public void RollsBackWhenNewExeFailsAndCleansOldBackups()
     {
         MakeInstall();
@@ -86,5 +100,20 @@ public class SelfUpdateTests : IDisposable
         Assert.False(Result().GetProperty("Success").GetBoolean());
         Assert.Contains("exit code 3", Result().GetProperty("Message").GetString());
         Assert.Empty(Directory.GetDirectories(_root, "app_backup_*"));
+    }
+
+    [Fact]
+    public void KeepsTheBackupWhenAnOldFileCannotBeRestored()
+    {
+        MakeInstall();
+        // The new version leaves a folder where the removed old.dll has to come back.
+        Write(Path.Combine(Package, "app.sh"), "#!/bin/sh\nmkdir -p old.dll/x\nexit 3\n", true);
+        Write(Path.Combine(Package, "files.txt"), "app.sh\n");
+
+        Assert.Equal(1, RunUpdater());
+
+        var backup = Assert.Single(Directory.GetDirectories(_root, "app_backup_*"));
+        Assert.Equal("old", File.ReadAllText(Path.Combine(backup, "old.dll")));
+        Assert.False(Result().GetProperty("Success").GetBoolean());
     }
 }

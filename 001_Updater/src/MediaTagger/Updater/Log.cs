@@ -25,7 +25,8 @@ internal static class Log
             if (File is null)
                 return;
 
-            Directory.CreateDirectory(Path.GetDirectoryName(File)!);
+            // The full path gives a bare file name its folder, the current one.
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(File))!);
 
             // Keep the log small; start over once it exceeds ~200 KB.
             if (System.IO.File.Exists(File) && new FileInfo(File).Length > 200_000)

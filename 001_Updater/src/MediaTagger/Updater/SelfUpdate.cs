@@ -258,7 +258,11 @@ internal sealed class SelfUpdate
                 Retry(() => File.Move(from, to, true), "Restore " + relative, throwOnFailure: false);
             }
 
-            Retry(() => Directory.Delete(_backup, true), "Delete backup", throwOnFailure: false);
+            // A file that could not be restored keeps the backup, so its old copy is not lost.
+            if (_backedUp.Any(relative => File.Exists(Path.Combine(_backup, relative))))
+                Log.Write($"Backup remains in {_backup}.");
+            else
+                Retry(() => Directory.Delete(_backup, true), "Delete backup", throwOnFailure: false);
             Log.Write("Previous version restored.");
 
             // Overwrites the success record written before the launch, so the result file reports
@@ -432,7 +436,7 @@ internal sealed class SelfUpdate
 
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(_resultFile)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_resultFile))!);
             // Default serializer options keep the property names Success, Version and Message.
             // Version is "?" when no version flag was given.
             File.WriteAllText(_resultFile, JsonSerializer.Serialize(new
