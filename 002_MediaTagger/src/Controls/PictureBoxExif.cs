@@ -150,9 +150,10 @@ namespace MediaTagger.Controls
                 {
                     _loadPicturesTask = Task.Run(() =>
                     {
-                        // Processed controls are collected and removed after the pass.
-                        // ConcurrentDictionary enumeration tolerates changes made while it runs.
-                        var pictureBoxesLoaded = new List<PictureBoxExif>();
+                        // Processed requests are collected and removed after the pass, each only
+                        // while it is still the control's latest, so a newer one waits for the next
+                        // pass. ConcurrentDictionary enumeration tolerates changes made while it runs.
+                        var pictureBoxesLoaded = new List<KeyValuePair<PictureBoxExif, string>>();
                         foreach (var imageToLoad in ImagesToLoad)
                         {
                             try
@@ -172,12 +173,12 @@ namespace MediaTagger.Controls
                             }
                             // Added whether the load worked, failed or was skipped, so failed
                             // files are not retried.
-                            pictureBoxesLoaded.Add(imageToLoad.Key);
+                            pictureBoxesLoaded.Add(imageToLoad);
                         }
 
                         foreach(var pictureBoxExif in pictureBoxesLoaded)
                         {
-                            ImagesToLoad.TryRemove(pictureBoxExif, out var _);
+                            ((ICollection<KeyValuePair<PictureBoxExif, string>>)ImagesToLoad).Remove(pictureBoxExif);
                         }
                     });
 
@@ -206,6 +207,7 @@ namespace MediaTagger.Controls
       {
         RunOnUi(() =>
         {
+          if (!IsStillRequested(fileName)) { return; }
           ImageLocation = fileName;
           LoadedFileName = fileName;
         });
@@ -222,11 +224,17 @@ namespace MediaTagger.Controls
 
         RunOnUi(() =>
         {
+          if (!IsStillRequested(fileName)) { img.Dispose(); return; }
           SetImage(img);
           LoadedFileName = fileName;
         });
       }
         }
+
+        /// <summary>
+        /// False once the control was cleared or asked for another file while this one loaded.
+        /// </summary>
+        private bool IsStillRequested(string fileName) => ImagesToLoad.TryGetValue(this, out var pending) && pending == fileName;
 
         /// <summary>
         /// Does nothing once the control is disposed. Invoke blocks the loader thread until the
