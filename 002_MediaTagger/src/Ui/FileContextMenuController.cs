@@ -164,15 +164,15 @@ namespace MediaTagger.Ui
             _menu.Items.Add(transitionMenu);
             _menu.Items.Add(new ToolStripSeparator());
 
-            // In multi-view, zoom in lowers the trackbar value. It is enabled only above Minimum,
-            // so Value-- never goes out of range; zoom out mirrors this at Maximum. The single
-            // view always allows both.
+            // In multi-view, zoom in lowers the trackbar value. It is enabled only above Minimum
+            // when the menu opens; the menu stays open after a click, so the value also stops at
+            // Minimum. Zoom out mirrors this at Maximum. The single view always allows both.
             var zoomInItem = new ToolStripMenuItem("Zoom in") { Enabled = !multiView || _multiViewZoomBar.Value > _multiViewZoomBar.Minimum };
             zoomInItem.Click += (_, _) =>
             {
                 if (multiView)
                 {
-                    _multiViewZoomBar.Value--;
+                    _multiViewZoomBar.Value = Math.Max(_multiViewZoomBar.Minimum, _multiViewZoomBar.Value - 1);
                 }
                 else
                 {
@@ -186,7 +186,7 @@ namespace MediaTagger.Ui
             {
                 if (multiView)
                 {
-                    _multiViewZoomBar.Value++;
+                    _multiViewZoomBar.Value = Math.Min(_multiViewZoomBar.Maximum, _multiViewZoomBar.Value + 1);
                 }
                 else
                 {
