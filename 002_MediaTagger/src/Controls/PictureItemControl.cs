@@ -263,6 +263,9 @@ public partial class PictureItemControl : UserControl
                 
                 pictureBox.MouseClick += Control_MouseClick;
                 pictureBox.MouseDoubleClick += Control_MouseDoubleClick;
+                pictureBox.MouseHover += Control_MouseHover;
+                pictureBox.MouseEnter += Control_MouseEnter;
+                pictureBox.MouseLeave += Control_MouseLeave;
 
                 Controls.Add(pictureBox);
                 // The image is set only after the picture box is added to this tile.
@@ -318,9 +321,10 @@ public partial class PictureItemControl : UserControl
 
     private void OnDispose(object? sender, EventArgs e)
     {
-        FileInfo = null!;
-
+        // Cleaned up first: clearing FileInfo also clears IsVideo, which decides what is handed back.
         CleanUp();
+
+        FileInfo = null!;
 
         textBoxFileName.Dispose();
     }
@@ -407,8 +411,8 @@ public partial class PictureItemControl : UserControl
 
 
     /// <summary>
-    /// Queues a Stop for a playing video; the state is checked again inside the callback because it
-    /// can change while the command waits.
+    /// Queues a pause for a playing video, so UnpauseVideo resumes it where it was; the state is
+    /// checked again inside the callback because it can change while the command waits.
     /// </summary>
     internal void PauseVideo()
     {
@@ -417,7 +421,7 @@ public partial class PictureItemControl : UserControl
             this.AsyncExecuteOnMediaPlayer("PauseVideo", delegate (MediaPlayer mpToUse, LibVLCSharp.WinForms.VideoView vlcView)
             {
                 if (IsPlayingVideo)
-                    mpToUse.Stop();
+                    mpToUse.SetPause(true);
             });
         }
     }

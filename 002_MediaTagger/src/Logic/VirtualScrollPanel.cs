@@ -475,7 +475,8 @@ namespace MediaTagger.Logic
 			if (shift)
 			{
 				keyData &= ~Keys.Shift;
-				keyData &= ~Keys.ShiftKey;
+				// Shift alone is a dead key; clearing the ShiftKey bit would turn digits into other keys.
+				if (keyData == Keys.ShiftKey) keyData = Keys.None;
 			}
 
 			// dead / undefined key
