@@ -46,6 +46,19 @@ public class FormMainTests
         bitmap.Save(Path.Combine(_pics.FullName, name), format);
     }
 
+    /// <summary>A playable video: YUV4MPEG frames, which LibVLC reads whatever the name, 5 a second.</summary>
+    private void WriteVideo(string name, int frames)
+    {
+        using var file = File.Create(Path.Combine(_pics.FullName, name));
+        var header = System.Text.Encoding.ASCII.GetBytes("YUV4MPEG2 W32 H32 F5:1 Ip A1:1 C420jpeg\n");
+        file.Write(header, 0, header.Length);
+        for (var frame = 0; frame < frames; frame++)
+        {
+            file.Write(System.Text.Encoding.ASCII.GetBytes("FRAME\n"), 0, 6);
+            file.Write(Enumerable.Repeat((byte)(frame * 5), 32 * 32 * 3 / 2).ToArray(), 0, 32 * 32 * 3 / 2);
+        }
+    }
+
     private void WriteSettings(Action<Settings> change)
     {
         var settings = new Settings
@@ -69,6 +82,13 @@ public class FormMainTests
             Application.DoEvents();
             Thread.Sleep(10);
         } while (DateTime.Now < end);
+    }
+
+    /// <summary>Pumps until the condition holds or five seconds pass: a player's queue may wait on the busy check.</summary>
+    private static void PumpUntil(Func<bool> condition)
+    {
+        for (var wait = 0; wait < 50 && !condition(); wait++)
+            Pump();
     }
 
     private FormMain Start()
@@ -122,6 +142,58 @@ public class FormMainTests
         form.trackBarZoom.Value = form.trackBarZoom.Value == form.trackBarZoom.Minimum ? form.trackBarZoom.Maximum : form.trackBarZoom.Minimum;
         Pump(600);
         Assert.That(form.panelMulti.ImageControlsPool!.ControlSize, Is.Not.EqualTo(before));
+    }
+
+    [Test]
+    public void ContextMenuZoomInStopsAtTheLargestThumbnails()
+    {
+        var form = Start();
+        form.trackBarZoom.Value = form.trackBarZoom.Minimum + 1;
+        form.contextMenuTag.Show(form, new Point(20, 20));
+        Pump();
+        var zoomIn = form.contextMenuTag.Items.OfType<ToolStripMenuItem>().Single(item => item.Text == "Zoom in");
+        zoomIn.PerformClick();
+        zoomIn.PerformClick();
+        form.contextMenuTag.Close();
+        Assert.That(form.trackBarZoom.Value, Is.EqualTo(form.trackBarZoom.Minimum));
+    }
+
+    [Test]
+    public void PictureShowsTheFileAskedForWhileItsLastLoadWasHandedOver()
+    {
+        var host = Start();
+        var box = new PictureBoxExif { SizeMode = PictureBoxSizeMode.AutoSize };
+        host.Controls.Add(box);
+        var b = _pics.GetFiles("b.png")[0];
+        var c = _pics.GetFiles("c.jpg")[0];
+        // Asked for once, while b's image is being assigned, after the loader took b.
+        EventHandler askForC = null!;
+        askForC = (_, _) => { box.SizeChanged -= askForC; box.SetImageLocation(c); };
+        box.SizeChanged += askForC;
+        box.SetImageLocation(b);
+        Pump(1000);
+        Assert.That(box.LoadedFileName, Is.EqualTo(c.FullName));
+    }
+
+    [Test]
+    public void GridVideoPausesWhileTheSingleViewIsOpenAndPlaysOn()
+    {
+        WriteVideo("v.mp4", 100);
+        var form = Start();
+        var tile = form.panelMulti.Controls.OfType<PictureItemControl>().Single(item => item.FileName == "v.mp4");
+        PumpUntil(() => tile.IsPlayingVideo);
+        Assert.That(tile.IsPlayingVideo, Is.True, "the grid did not play the video");
+        form.OpenSingle(0);
+        PumpUntil(() => !tile.IsPlayingVideo);
+        Assert.That(tile.IsPausedVideo, Is.True);
+        var time = tile.MediaPlayer!.Time;
+        form.ShowMulti();
+        PumpUntil(() => tile.IsPlayingVideo);
+        Pump(500);
+        Assert.That(tile.MediaPlayer!.Time, Is.GreaterThan(time));
+        // Closing stops the player, which must be done before the test domain is unloaded.
+        form.Close();
+        PumpUntil(() => !tile.IsPlayingVideo && !tile.IsPausedVideo);
     }
 
     [Test]
