@@ -176,9 +176,9 @@ namespace MediaTagger.Controls
                             pictureBoxesLoaded.Add(imageToLoad);
                         }
 
-                        foreach(var pictureBoxExif in pictureBoxesLoaded)
+                        foreach(var loaded in pictureBoxesLoaded)
                         {
-                            ((ICollection<KeyValuePair<PictureBoxExif, string>>)ImagesToLoad).Remove(pictureBoxExif);
+                            ((ICollection<KeyValuePair<PictureBoxExif, string>>)ImagesToLoad).Remove(loaded);
                         }
                     });
 

@@ -723,9 +723,9 @@ namespace MediaTagger.Controls
       {
         float sat = mp.AdjustFloat(VideoAdjustOption.Saturation);
         float contrast = mp.AdjustFloat(VideoAdjustOption.Contrast);
-        bool isDefaultMode = sat != 1 || contrast != 1;
-        mp.SetAdjustFloat(VideoAdjustOption.Enable, isDefaultMode ? 0 : 1);
-        int newAdjust = isDefaultMode ? 1 : 2;
+        bool isAdjusted = sat != 1 || contrast != 1;
+        mp.SetAdjustFloat(VideoAdjustOption.Enable, isAdjusted ? 0 : 1);
+        int newAdjust = isAdjusted ? 1 : 2;
         mp.SetAdjustFloat(VideoAdjustOption.Saturation, newAdjust);
         mp.SetAdjustFloat(VideoAdjustOption.Contrast, newAdjust);
       });

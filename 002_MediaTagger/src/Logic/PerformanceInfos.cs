@@ -205,9 +205,9 @@ namespace MediaTagger.Logic
             }
             if (TimerActive)
             {
-                var (_, Value, cpucount) = GetAverages();
-                hddCounterValue = Value;
-                cpuCounterValue = cpucount;
+                var (_, hddAverage, cpuAverage) = GetAverages();
+                hddCounterValue = hddAverage;
+                cpuCounterValue = cpuAverage;
             }
             else
             {
@@ -220,12 +220,12 @@ namespace MediaTagger.Logic
                 hddCounterValue /= LOOPS_COUNT_CPU;
                 cpuCounterValue /= LOOPS_COUNT_CPU;
             }
-            bool memoryBusy = hddCounterValue > MAX_PERCENT_HDD_USAGE;
+            bool hddBusy = hddCounterValue > MAX_PERCENT_HDD_USAGE;
             bool cpuBusy = cpuCounterValue > MAX_PERCENT_CPU_USAGE;
-            bool ret = cpuBusy || memoryBusy;
-            if (cpuBusy || memoryBusy)
+            bool ret = cpuBusy || hddBusy;
+            if (cpuBusy || hddBusy)
             {
-                NoFreeRessourcesDetected?.Invoke(null, new NoFreeRessourcesEventArgs(memoryBusy, cpuBusy));
+                NoFreeRessourcesDetected?.Invoke(null, new NoFreeRessourcesEventArgs(hddBusy, cpuBusy));
             }
             return ret;
         }

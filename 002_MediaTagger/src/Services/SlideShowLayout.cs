@@ -199,7 +199,7 @@ namespace MediaTagger.Services
             Fit? best = null;
             double score = 0d;
             // Inversion count of the current best, or -1 while it has not been computed yet.
-            int tieAt = -1;
+            int bestInversions = -1;
 
             // One pass over every tree of all pictures; the best score wins. On a tie the tree whose
             // pictures keep their original order best (fewest inversions) is kept, which makes the
@@ -207,19 +207,19 @@ namespace MediaTagger.Services
             foreach (Node root in trees[trees.Length - 1])
             {
                 // Scale the whole mosaic to the display height; if it gets too wide, fit it to the width.
-                double legWidth = height;
+                double mosaicHeight = height;
                 // For example, a root with width = 2 * height + 10 on an 800x300 display is 610
                 // wide and centred at x = 95; on 500x300 that is too wide, so the width becomes
                 // 500 and the height 0.5 * 500 - 5 = 245, centred at y = 27.5.
-                double mosaicWidth = root.WidthPerHeight * legWidth + root.WidthOffset;
+                double mosaicWidth = root.WidthPerHeight * mosaicHeight + root.WidthOffset;
                 if (mosaicWidth > width)
                 {
                     mosaicWidth = width;
-                    legWidth = root.HeightPerWidth * mosaicWidth + root.HeightOffset;
+                    mosaicHeight = root.HeightPerWidth * mosaicWidth + root.HeightOffset;
                 }
 
                 // Gap offsets can push these to zero or below; such trees are skipped.
-                if (mosaicWidth <= 0d || legWidth <= 0d || double.IsNaN(mosaicWidth) || double.IsNaN(legWidth))
+                if (mosaicWidth <= 0d || mosaicHeight <= 0d || double.IsNaN(mosaicWidth) || double.IsNaN(mosaicHeight))
                 {
                     continue;
                 }
@@ -227,7 +227,7 @@ namespace MediaTagger.Services
                 double sum = 0d;
                 double min = double.MaxValue;
                 // Measure fails when any tile would get no positive size in this placement.
-                if (!Measure(root, mosaicWidth, legWidth, gap, ref sum, ref min))
+                if (!Measure(root, mosaicWidth, mosaicHeight, gap, ref sum, ref min))
                 {
                     continue;
                 }
@@ -245,14 +245,14 @@ namespace MediaTagger.Services
                 if (best is null || candidate > score + tie)
                 {
                     score = candidate;
-                    tieAt = -1;
+                    bestInversions = -1;
                     best = new Fit(
                         root,
                         gap,
                         (width - mosaicWidth) / 2d,
-                        (height - legWidth) / 2d,
+                        (height - mosaicHeight) / 2d,
                         mosaicWidth,
-                        legWidth);
+                        mosaicHeight);
                     continue;
                 }
 
@@ -263,25 +263,25 @@ namespace MediaTagger.Services
                     continue;
                 }
 
-                if (tieAt < 0)
+                if (bestInversions < 0)
                 {
                     // Counted only at the first tie against this best.
-                    tieAt = CountInversions(best.Value.Root);
+                    bestInversions = CountInversions(best.Value.Root);
                 }
 
                 var inversions = CountInversions(root);
                 // Only strictly fewer inversions replace the best, so among trees that remain
                 // equal the first one found stays.
-                if (inversions < tieAt)
+                if (inversions < bestInversions)
                 {
-                    tieAt = inversions;
+                    bestInversions = inversions;
                     best = new Fit(
                         root,
                         gap,
                         (width - mosaicWidth) / 2d,
-                        (height - legWidth) / 2d,
+                        (height - mosaicHeight) / 2d,
                         mosaicWidth,
-                        legWidth);
+                        mosaicHeight);
                 }
             }
 

@@ -144,25 +144,25 @@ public class SlideShowService : IDisposable
 		if (ImagesPerStep <= 1 || !canJoin(primaryIndex))
 			return group;
 
-		int step;
+		int position;
 		if (ShuffleEnabled)
 		{
 			// Neighbours follow the shuffled order from the primary's position. Moving
 			// CurrentShuffleIndex here lets the next GetNextIndex continue after this group.
-			step = ShuffledIndex.IndexOf(primaryIndex);
-			if (step < 0) return group;
-			CurrentShuffleIndex = step;
+			position = ShuffledIndex.IndexOf(primaryIndex);
+			if (position < 0) return group;
+			CurrentShuffleIndex = position;
 		}
-		else step = primaryIndex;
+		else position = primaryIndex;
 
 		// The group stops at the first neighbour that cannot join; it does not skip over it.
 		// Unshuffled, with primary 4, 6 items and 3 per step, the group is [4, 5].
 		while (group.Count < ImagesPerStep)
 		{
-			step++;
+			position++;
 			int next = ShuffleEnabled
-				? (step < ShuffledIndex.Count ? ShuffledIndex[step] : -1)
-				: (step < itemCount ? step : -1);
+				? (position < ShuffledIndex.Count ? ShuffledIndex[position] : -1)
+				: (position < itemCount ? position : -1);
 
 			if (next < 0 || !canJoin(next))
 				break;
