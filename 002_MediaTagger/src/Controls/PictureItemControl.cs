@@ -373,8 +373,7 @@ public partial class PictureItemControl : UserControl
         else if (visibilityToUse.Value)
             visibility = GetVisibilityType();
 
-        bool visible;
-        visible = visibilityToUse.Value;
+        bool visible = visibilityToUse.Value;
         IsUserVisible = visible;
 
         if (VisibilityType == visibility)

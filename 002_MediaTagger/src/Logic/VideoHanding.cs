@@ -254,8 +254,7 @@ namespace MediaTagger.Logic
             {
                 if (FlowPanel != null)
                 {
-                    int count = FlowPanel.Controls.OfType<PictureItemControl>().Count(x => x.IsPlayingVideo);
-                    return count;
+                    return FlowPanel.Controls.OfType<PictureItemControl>().Count(x => x.IsPlayingVideo);
                 }
                 return 0;
             }

@@ -257,7 +257,7 @@ namespace MediaTagger.Logic
 		{
 			// Re-clamps the new value and returns early when nothing moved, so no re-render
 			// happens.
-			var v = Clamp(e.NewValue, 0, Math.Max(0, TotalScrollHeight - Height));
+			var v = ClampScrollOffset(e.NewValue);
 			if (v == _scrollOffsetY) return;
 			_scrollOffsetY = v;
 
@@ -290,7 +290,7 @@ namespace MediaTagger.Logic
 				{
 					_scrollOffsetY = newOffset;
 					if (_vBar.Enabled)
-						_vBar.Value = Clamp(newOffset, 0, Math.Max(0, TotalScrollHeight - Height));
+						_vBar.Value = ClampScrollOffset(newOffset);
 					UpdateItems();
 				}
 				// The wheel message is handled here and not passed to the base panel.
@@ -1023,7 +1023,7 @@ namespace MediaTagger.Logic
 			else if (by > _scrollOffsetY + Height) newOff = by - Height;
 			if (ClampScrollOffset(newOff) == _scrollOffsetY) return;
 			_scrollOffsetY = ClampScrollOffset(newOff);
-			if (_vBar.Enabled) _vBar.Value = Clamp(_scrollOffsetY, 0, Math.Max(0, TotalScrollHeight - Height));
+			if (_vBar.Enabled) _vBar.Value = ClampScrollOffset(_scrollOffsetY);
 			UpdateItems();
 		}
 

@@ -381,7 +381,7 @@ namespace MediaTagger.Services
                     // ConfigureAwait(false) resumes on a pool thread; the BeginInvoke below moves
                     // the volume read back to the UI thread.
                     await System.Threading.Tasks.Task.Delay(delay).ConfigureAwait(false);
-                    _invokeTarget.BeginInvoke((Action) (() =>
+                    _invokeTarget.BeginInvoke(() =>
                     {
                         // Read again on each pass, so a volume change made in the meantime is
                         // picked up.
@@ -391,7 +391,7 @@ namespace MediaTagger.Services
                             p.Mute = false;
                             p.Volume = volume;
                         });
-                    }));
+                    });
                 }
             }
             catch (Exception ex) when (ex is ObjectDisposedException or InvalidOperationException)
