@@ -116,11 +116,11 @@ namespace MediaTagger.Dom
             }
         }
 
-        private void SaveItemsForDir(string lastPath, IEnumerable<TagDef> items)
+        private void SaveItemsForDir(string folder, IEnumerable<TagDef> items)
         {
             // A save that keeps failing throws out of SavePathTags, and the remaining folders are
             // then not written.
-            JsonFile.Save(Path.Combine(lastPath, TagDefFileName), items);
+            JsonFile.Save(Path.Combine(folder, TagDefFileName), items);
         }
 
         public void SaveSettingsToFile()

@@ -117,7 +117,6 @@ namespace MediaTagger.Ui
                 // 0 ≠ 2. Its expansion then continues the match in FillChildNodes, down to
                 // "Summer" at Level 2, which gets selected.
                 _restorePath = lastDirectory?.Split('\\');
-                var lastParts = _restorePath;
 
                 foreach (var d in di.EnumerateDirectories())
                 {
@@ -129,9 +128,9 @@ namespace MediaTagger.Ui
                         subNode.Nodes.Add(new TreeNode(DummyNodeText));
                     }
 
-                    if (lastParts != null && lastParts[0].Equals(d.Name, StringComparison.OrdinalIgnoreCase))
+                    if (_restorePath != null && _restorePath[0].Equals(d.Name, StringComparison.OrdinalIgnoreCase))
                     {
-                        if (subNode.Level == lastParts.Length - 1)
+                        if (subNode.Level == _restorePath.Length - 1)
                         {
                             _tree.SelectedNode = subNode;
                         }

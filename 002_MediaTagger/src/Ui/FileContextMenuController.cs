@@ -70,11 +70,11 @@ namespace MediaTagger.Ui
                 // itself.
                 var dropDown = _tagging.ContextMenuDropDownToReopen;
                 // Don't close the context menu - after the BeginInvoke, the tag submenu should be reopened
-                _menu.BeginInvoke(new Action(() =>
+                _menu.BeginInvoke(() =>
                 {
                     dropDown?.ShowDropDown();
                     _tagging.ContextMenuDropDownToReopen = null;
-                }));
+                });
                 e.Cancel = true;
             }
         }
